@@ -46,7 +46,7 @@ namespace TordaZa.Tools.Tests {
         }
 
         private static String tableRow(String status, int pid) {
-            return status.Split('\n').FirstOrDefault(line => line.Contains("| " + pid + " ") && line.Contains("|"));
+            return status.Split('\n').FirstOrDefault(line => line.Contains("| " + pid + " "));
         }
 
         [Fact]
