@@ -143,22 +143,24 @@ static void regPath(char *buf, int hKey, const char *keyPath, const char *name, 
     statePath(buf, rest);
 }
 
-static char *readRegValue(int hKey, const wchar16 *keyPath, const wchar16 *name, int is64BitMode) {
-    char path[PATH_MAX];
-    char *key = toUtf8(keyPath), *valueName = toUtf8(name);
-    regPath(path, hKey, key, valueName, is64BitMode);
+/* regPath for a key path and a value name as .NET passes them (UTF-16) */
+static void regPathOf(char *buf, int hKey, const wchar16 *keyPath, const wchar16 *name, int is64BitMode) {
+    char *key = toUtf8(keyPath), *valueName = name ? toUtf8(name) : NULL;
+    regPath(buf, hKey, key, valueName, is64BitMode);
     free(key);
     free(valueName);
+}
+
+static char *readRegValue(int hKey, const wchar16 *keyPath, const wchar16 *name, int is64BitMode) {
+    char path[PATH_MAX];
+    regPathOf(path, hKey, keyPath, name, is64BitMode);
     return readFile(path);
 }
 
 static void writeRegValue(const wchar16 *keyPath, const wchar16 *name, const char *value, int is64BitMode) {
     char path[PATH_MAX];
-    char *key = toUtf8(keyPath), *valueName = toUtf8(name);
-    regPath(path, HKEY_LOCAL_MACHINE, key, valueName, is64BitMode);
+    regPathOf(path, HKEY_LOCAL_MACHINE, keyPath, name, is64BitMode);
     writeFile(path, value);
-    free(key);
-    free(valueName);
 }
 
 void *getWinRegStringValue(int hKey, const wchar16 *keyPath, const wchar16 *name, int is64BitMode) {
@@ -177,9 +179,7 @@ int getWinRegIntValue(const wchar16 *keyPath, const wchar16 *name, int is64BitMo
 
 int createWinRegKey(const wchar16 *keyPath, int is64BitMode) {
     char path[PATH_MAX];
-    char *key = toUtf8(keyPath);
-    regPath(path, HKEY_LOCAL_MACHINE, key, NULL, is64BitMode);
-    free(key);
+    regPathOf(path, HKEY_LOCAL_MACHINE, keyPath, NULL, is64BitMode);
     strcat(path, "/");
     makeParents(path);
     return 0;
