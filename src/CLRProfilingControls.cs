@@ -58,7 +58,7 @@ namespace TordaZa.Tools {
             String optionsString = shouldRegister ? "/s" : "/u /s";
             Utils.printInfo((shouldRegister ? "Trying to register DLL:" : "Trying to unregister DLL:") + " \"" + regsvr32 + "\" " + optionsString + " \"" + agentFilePath + "\"");
             String instr;
-            String[] options = { optionsString, "\"" + agentFilePath + "\"" };
+            String[] options = shouldRegister ? new String[] { "/s", agentFilePath } : new String[] { "/u", "/s", agentFilePath };
             int exitCode = Utils.execute(regsvr32, options, null, out instr);
             if (exitCode != 0)
                 Console.WriteLine(instr);

@@ -206,7 +206,11 @@ namespace TordaZa.Tools
 
             try
             {
-                CLRProfilingControls.ensureAgentRegistered();
+                if (!CLRProfilingControls.ensureAgentRegistered())
+                {
+                    Utils.printError("Profiler agent failed to register. See the log file for detail.");
+                    return 4;
+                }
                 CLRProfilingControls.enableProfiling(startupOptions);
                 MonitoringServerHelper.ensureMonitoringServerIsRunning();
             }

@@ -53,7 +53,11 @@ namespace TordaZa.Tools
         {
             Process p = new Process();
             p.StartInfo.FileName = exePath;
-            p.StartInfo.Arguments = arguments != null ? String.Join(" ", arguments) : "";
+            if (arguments != null) {
+                foreach (String argument in arguments) {
+                    p.StartInfo.ArgumentList.Add(argument);
+                }
+            }
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             if (envPairs != null) {

@@ -15,6 +15,7 @@ namespace TordaZa.Tools.Tests {
         private static readonly String ourRegsvr32 = Path.Combine(ourToolDir, @"windows\system32\regsvr32.exe");
 
         private readonly String myTempDir = Directory.CreateTempSubdirectory("tordaza-tools-test").FullName;
+        private String myWindir = Path.Combine(ourToolDir, "windows");
 
         public void Dispose() {
             Directory.Delete(myTempDir, true);
@@ -26,7 +27,7 @@ namespace TordaZa.Tools.Tests {
             ProcessStartInfo start = new ProcessStartInfo(exePath) { WorkingDirectory = ourToolDir, RedirectStandardOutput = true };
             foreach (String arg in args)
                 start.ArgumentList.Add(arg);
-            start.Environment["windir"] = Path.Combine(ourToolDir, "windows");
+            start.Environment["windir"] = myWindir;
             start.Environment["TORDAZA_STUB_STATE"] = myTempDir;
             start.Environment["HOME"] = myTempDir;
             start.Environment["TERM"] = "xterm"; // a terminal's width, or the status table is cut short
@@ -123,6 +124,13 @@ namespace TordaZa.Tools.Tests {
             var (exitCode, output) = tool("enable", "bad option");
             Assert.Equal(3, exitCode);
             Assert.Contains("Invalid startup option: bad option", output);
+
+            myWindir = ""; // no regsvr32 to register the agent with
+            (exitCode, output) = tool("enable");
+            Assert.Equal(4, exitCode);
+            Assert.Contains("Profiler agent failed to register.", output);
+            Assert.Contains("Profiling of all processes that will start: disabled", tool("status").output);
+            myWindir = Path.Combine(ourToolDir, "windows");
 
             (exitCode, output) = tool("enable", "port=10001,sessionname=app");
             Assert.Equal(0, exitCode);
