@@ -12,10 +12,11 @@ namespace TordaZa.Tools.Tests {
         private static readonly String ourToolDir = Path.GetFullPath(typeof(ToolTests).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ToolDir").Value);
         private static readonly String ourCWork = Path.Combine(ourToolDir, @"C:\work");
+        private static readonly String ourWindir = Path.Combine(ourToolDir, "windows");
         private static readonly String ourRegsvr32 = Path.Combine(ourToolDir, @"windows\system32\regsvr32.exe");
 
         private readonly String myTempDir = Directory.CreateTempSubdirectory("tordaza-tools-test").FullName;
-        private String myWindir = Path.Combine(ourToolDir, "windows");
+        private String myWindir = ourWindir;
 
         public void Dispose() {
             Directory.Delete(myTempDir, true);
@@ -130,7 +131,7 @@ namespace TordaZa.Tools.Tests {
             Assert.Equal(4, exitCode);
             Assert.Contains("Profiler agent failed to register.", output);
             Assert.Contains("Profiling of all processes that will start: disabled", tool("status").output);
-            myWindir = Path.Combine(ourToolDir, "windows");
+            myWindir = ourWindir;
 
             (exitCode, output) = tool("enable", "port=10001,sessionname=app");
             Assert.Equal(0, exitCode);
