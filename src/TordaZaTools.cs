@@ -81,7 +81,7 @@ namespace TordaZa.Tools
             }
 
             // Update state of the .NET runtimes loaded with profiler agent
-            ShMemMarker[] markers = ShMemMarker.fill(4);
+            ShMemMarker[] markers = ShMemMarker.fill(ShMemMarker.MARKER_TYPE_BIT_AGENT);
             if (markers != null)
             {
                 foreach (ShMemMarker shMemMarker in markers)
@@ -92,11 +92,11 @@ namespace TordaZa.Tools
                         int pid = shMemMarker.myPID;
                         String sessionName = shMemMarker.getSessionName();
                         String status;
-                        if ((shMemMarker.myType & 8) != 0)
+                        if ((shMemMarker.myType & ShMemMarker.MARKER_TYPE_BIT_AGENT_ATTACHED) != 0)
                         {
                             status = ApplicationStatus.AGENT_ATTACHED;
                         }
-                        else if ((shMemMarker.myType & 16) != 0)
+                        else if ((shMemMarker.myType & ShMemMarker.MARKER_TYPE_BIT_AGENT_LOADED_ON_START) != 0)
                         {
                             status = ApplicationStatus.AGENT_LOADED_ON_START;
                         }
