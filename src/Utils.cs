@@ -44,9 +44,8 @@ namespace TordaZa.Tools
             {
                 return 32;
             } else {
-                int result = CLRNatives.getProcessType(pid);
-                return result;
-        }
+                return CLRNatives.getProcessType(pid);
+            }
         }
 
         public static int execute(String exePath, String[] arguments, String[] envPairs, out string output)
