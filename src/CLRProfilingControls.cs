@@ -57,11 +57,11 @@ namespace TordaZa.Tools {
             String regsvr32 = dir + ((CLRNatives.is64BitMachine() && !is64BitDll) ? @"\syswow64\regsvr32.exe" : @"\system32\regsvr32.exe");
             String optionsString = shouldRegister ? "/s" : "/u /s";
             Utils.printInfo((shouldRegister ? "Trying to register DLL:" : "Trying to unregister DLL:") + " \"" + regsvr32 + "\" " + optionsString + " \"" + agentFilePath + "\"");
-            String instr;
+            String output;
             String[] options = shouldRegister ? new String[] { "/s", agentFilePath } : new String[] { "/u", "/s", agentFilePath };
-            int exitCode = Utils.execute(regsvr32, options, null, out instr);
+            int exitCode = Utils.execute(regsvr32, options, null, out output);
             if (exitCode != 0)
-                Console.WriteLine(instr);
+                Console.WriteLine(output);
             return CLRNatives.isDllRegistered(agentFilePath, is64BitDll) == shouldRegister;
         }
 
