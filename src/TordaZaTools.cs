@@ -361,7 +361,7 @@ namespace TordaZa.Tools
             Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
             
             String action;
-            // Process параметров, чтобы не выводить help
+            // Process these options here, so as not to print the help
             if (args.Length > 0)
             {
                 try
