@@ -9,13 +9,12 @@ namespace TordaZa.Tools {
         public const String NOT_INSTALLED = "Required version of the monitoring server is not installed.";
 
         public static String getMonitoringServerStateSafe() {
-            String pathDesc = PATH_TO_MONITORING_SERVER;
             try {
                 String path = Path.GetFullPath(PATH_TO_MONITORING_SERVER);
                 if (!File.Exists(path))
                     return path + ": file does not exist";
             } catch {
-                return pathDesc + ": access error";
+                return PATH_TO_MONITORING_SERVER + ": access error";
             }
             try {
                 return getMonitoringServerState();
